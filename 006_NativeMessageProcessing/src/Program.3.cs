@@ -14,7 +14,6 @@ namespace NativeMessageProcessing
     using System.Threading;
     using LeitorCC;
     using Fenribex.Pos.IPrinter;
-    using Fenribex.Pos.IPrinter.Enums;
     using NLog;
 
     public partial class Program
