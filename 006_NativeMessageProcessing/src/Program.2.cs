@@ -248,7 +248,7 @@ namespace NativeMessageProcessing
                 var pageMarginLeft = GetKey(data, "pdfMarginLeft", getAppSetting2("MARGIN-LEFT"));
                 var pageMarginRight = GetKey(data, "pdfMarginRight", getAppSetting2("MARGIN-RIGHT"));
                 var pageMarginTop = GetKey(data, "pdfMarginTop", getAppSetting2("MARGIN-TOP"));
-                var pageMarginBottom = GetKey(data, "pdfMarginBottom", getAppSetting2("MARGIN - BOTTOM"));
+                var pageMarginBottom = GetKey(data, "pdfMarginBottom", getAppSetting2("MARGIN-BOTTOM"));
 
                 if (b64String != null)
                 {
