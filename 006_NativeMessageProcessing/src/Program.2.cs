@@ -194,6 +194,10 @@ namespace NativeMessageProcessing
 
                 resp = print.PrintDocument(new PrintXmlRequest
                 {                    
+                    Authorization = autorization,
+                    CidToken = cid,
+                    Csc = csc,
+                    Cupom = cupom,
                     Endereco = true,
                     Recto = recto,
                     ViaEstabelecimento = viaEstabelecimento,
