@@ -151,6 +151,7 @@ namespace NativeMessageProcessing
             _scale.OnDataReceived += _scale_OnDataReceived;
             if (logger.IsEnabled(LogLevel.Debug))
                 logger.Log(LogLevel.Debug, "Request Scale Weight");
+            _scaleProcessed = false;
             _scale.RequestWeight();
             // The loop stops as soon as the callback sets _scaleProcessed, or after tries sleeps
             // of delay ms, so the worst-case wait is tries × delay (3 × 1000 ms = 3 s by default).
@@ -173,8 +174,8 @@ namespace NativeMessageProcessing
         {
             _scaleWeight = quantity;
             _scaleError = error;
-            // This flag is never reset in the shown code, so after the first reading later
-            // requests return without waiting.
+            // ScaleRequestMeasure clears this flag before each request, so each waits for its own
+            // reading.
             _scaleProcessed = true;
             if (logger.IsEnabled(LogLevel.Debug))
                 logger.Log(LogLevel.Debug, $"Scale Weight response qtd:{quantity}  error:{error}");
