@@ -17,8 +17,9 @@ fi
 
 install -m 0700 "$here/posfile-backend" /usr/lib/cups/backend/posfile
 mkdir -p /var/tmp/pos-printers
-pgrep -x cupsd >/dev/null || cupsd
-for i in $(seq 100); do [ "$(lpstat -r 2>/dev/null)" = "scheduler is running" ] && break; sleep 0.2; done
+running() { [ "$(lpstat -r 2>/dev/null)" = "scheduler is running" ]; }
+running || cupsd
+for i in $(seq 100); do running && break; sleep 0.2; done
 add_queue() {
   lpstat -p "$1" >/dev/null 2>&1 && return
   lpadmin -p "$1" -E -v "posfile:/var/tmp/pos-printers/$1" -D "$2" -L "$3" -o printer-is-shared=false
