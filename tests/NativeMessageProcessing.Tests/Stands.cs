@@ -24,9 +24,11 @@ namespace NativeMessageProcessing.Tests
             if (!path.StartsWith(stubs + ":")) Environment.SetEnvironmentVariable("PATH", stubs + ":" + path);
         }
 
+        static string QueueFile(string queue) => Path.Combine("/var/tmp/pos-printers", queue);
+
         public static long QueueSize(string queue)
         {
-            var file = new FileInfo(Path.Combine("/var/tmp/pos-printers", queue));
+            var file = new FileInfo(QueueFile(queue));
             return file.Exists ? file.Length : 0;
         }
 
@@ -41,7 +43,7 @@ namespace NativeMessageProcessing.Tests
                 last = size;
                 Thread.Sleep(200);
             }
-            using (var stream = File.OpenRead(Path.Combine("/var/tmp/pos-printers", queue)))
+            using (var stream = File.OpenRead(QueueFile(queue)))
             {
                 stream.Seek(before, SeekOrigin.Begin);
                 return new StreamReader(stream).ReadToEnd();
