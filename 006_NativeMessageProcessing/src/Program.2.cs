@@ -284,6 +284,7 @@ namespace NativeMessageProcessing
                     }
 
                     byte[] pdfDownload = webClient.DownloadData(pdfUri);
+                    webClient.Dispose();
 
                     File.WriteAllBytes(pdfFileName, pdfDownload);
 
@@ -293,6 +294,7 @@ namespace NativeMessageProcessing
             catch (Exception e)
             {
                 OperationLog($"{e.Message} - at:{DateTime.Now}");
+                return new JObject { { "success", false }, { "info", operation } };
             }
             return new JObject { { "success", true }, { "info", operation } };
         }
@@ -505,7 +507,7 @@ namespace NativeMessageProcessing
 
 
 
-            if (Int32.TryParse(paperSource, out tmpPaperSource) && tmpPaperSource >= 0 && printerSettings.PaperSources.Count > 0)
+            if (Int32.TryParse(paperSource, out tmpPaperSource) && tmpPaperSource >= 0 && tmpPaperSource < printerSettings.PaperSources.Count)
             {
                 printerSettings.DefaultPageSettings.PaperSource = printerSettings.PaperSources[tmpPaperSource];
             }

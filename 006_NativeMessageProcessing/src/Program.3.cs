@@ -43,10 +43,10 @@ namespace NativeMessageProcessing
             Process testProcess = new Process();
             testProcess.StartInfo = cmdStartInfo;
             testProcess.Start();
-            // The wait is capped at five seconds; ExitCode is then read whether or not the process
-            // has exited.
+            // The wait is capped at five seconds; ExitCode is read only if the process has exited
+            // by then.
             testProcess.WaitForExit(5000);
-            int exitCode = testProcess.ExitCode;
+            int exitCode = testProcess.HasExited ? testProcess.ExitCode : -1;
             testProcess.Close();
         }
 
@@ -62,7 +62,7 @@ namespace NativeMessageProcessing
             testProcess.StartInfo = cmdStartInfo;
             testProcess.Start();
             testProcess.WaitForExit(5000);
-            int exitCode = testProcess.ExitCode;
+            int exitCode = testProcess.HasExited ? testProcess.ExitCode : -1;
             testProcess.Close();
         }
 

@@ -65,6 +65,8 @@ namespace NativeMessageProcessing.Tests
             Assert.True(reply.Value<bool>("success"));
             Assert.Contains("file=", reply.Value<string>("info"));
             Assert.Contains(text, Stands.WaitForJob("Receipt", before));
+
+            Stands.WithSlowCommand(() => Assert.True(Program.ProcessMessage(new JObject { { "operation", "print" }, { "printer", "Receipt" }, { "printerText", text } }).Value<bool>("success")));
         }
 
         [Fact]
@@ -118,7 +120,7 @@ namespace NativeMessageProcessing.Tests
             Program.ProcessMessage(new JObject { { "operation", "print" }, { "printer", "Nowhere" }, { "printerText", "lost" } });
             Thread.Sleep(3000);
 
-            Assert.True(pdfReply.Value<bool>("success"));
+            Assert.False(pdfReply.Value<bool>("success"));
             Assert.Equal(receipt, Stands.QueueSize("Receipt"));
             Assert.Equal(office, Stands.QueueSize("Office"));
         }
@@ -132,6 +134,8 @@ namespace NativeMessageProcessing.Tests
 
             Assert.True(reply.Value<bool>("success"));
             Assert.Equal("2 x Cafe & Bolo\r\n", File.ReadAllText(port));
+
+            Stands.WithSlowCommand(() => Assert.True(Program.ProcessMessage(new JObject { { "operation", "display" }, { "displayInfo", new JObject { { "port", port } } }, { "text", "slow" }, { "method", "cmd" } }).Value<bool>("success")));
         }
     }
 }

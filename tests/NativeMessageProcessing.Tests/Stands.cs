@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using Xunit;
@@ -22,6 +23,18 @@ namespace NativeMessageProcessing.Tests
             var path = Environment.GetEnvironmentVariable("PATH");
             var stubs = Path.Combine(root, "stubs", "bin");
             if (!path.StartsWith(stubs + ":")) Environment.SetEnvironmentVariable("PATH", stubs + ":" + path);
+        }
+
+        /// <summary>Runs action with a cmd.exe first on PATH that does nothing for six seconds.</summary>
+        public static void WithSlowCommand(Action action)
+        {
+            var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            File.WriteAllText(Path.Combine(dir, "cmd.exe"), "#!/bin/sh\nsleep 6\n");
+            Process.Start("chmod", $"+x {dir}/cmd.exe").WaitForExit();
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
+            try { action(); }
+            finally { Environment.SetEnvironmentVariable("PATH", path); }
         }
 
         static string QueueFile(string queue) => Path.Combine("/var/tmp/pos-printers", queue);
