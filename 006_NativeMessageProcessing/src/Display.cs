@@ -72,12 +72,17 @@ namespace NativeMessageProcessing
         {
             try
             {
-                // Writes are skipped silently when the port is missing or closed.
-                if (_comport != null && !String.IsNullOrEmpty(_comport.PortName) && _comport.IsOpen)
+                // The flag is cleared before each write, so text set while a write runs is written
+                // next.
+                while (_existsnewdata)
                 {
-                    _comport.Write(_xText);
+                    _existsnewdata = false;
+                    // Writes are skipped silently when the port is missing or closed.
+                    if (_comport != null && !String.IsNullOrEmpty(_comport.PortName) && _comport.IsOpen)
+                    {
+                        _comport.Write(_xText);
+                    }
                 }
-                _existsnewdata = false;
             }
             catch (System.IO.IOException)
             {
@@ -114,9 +119,8 @@ namespace NativeMessageProcessing
 
         public void SendToDisplay(string text)
         {
-            // Only the latest text is kept; if the worker is already busy the call returns without
-            // queueing, so text set while a write is in progress is not written until a later call
-            // starts the worker.
+            // Only the latest text is kept; if the worker is already busy it writes this text after
+            // the write in progress.
             _existsnewdata = true;
             _xText = text;
             if (!serialbgwork.IsBusy)
