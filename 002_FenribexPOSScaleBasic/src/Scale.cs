@@ -51,6 +51,7 @@ namespace Fenribex.POS.Scale.Basic
                 _scalePort.DiscardInBuffer();
                 _scalePort.DiscardOutBuffer();
 
+                _scalePort.DataReceived -= ScalePortDataReceived;
                 _scalePort.DataReceived += ScalePortDataReceived;
 
 
@@ -77,10 +78,14 @@ namespace Fenribex.POS.Scale.Basic
                 numberFormatInfo.NumberFormat.NumberDecimalSeparator = ".";
 
                 decimal weight;
-                // The return value is ignored: empty or unparsable data leaves weight at 0, which
-                // listeners receive as a normal reading.
-                Decimal.TryParse(data, System.Globalization.NumberStyles.Any, numberFormatInfo, out weight);
-                
+                // Empty or unparsable data is no reading: the handler is attached again to wait for
+                // the reply.
+                if (!Decimal.TryParse(data, System.Globalization.NumberStyles.Any, numberFormatInfo, out weight))
+                {
+                    _scalePort.DataReceived += ScalePortDataReceived;
+                    return;
+                }
+
                 OnDataReceived(_scalePort, weight, 0);
             }
         }

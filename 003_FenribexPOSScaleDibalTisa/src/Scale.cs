@@ -30,10 +30,11 @@ namespace Fenribex.POS.Scale.DibalTisa
             set
             {
                 _scalePort = value;
-                // Each non-null assignment adds another handler, so setting the same port twice
-                // raises the event twice.
+                // The handler is removed before it is added, so setting the same port again, as the
+                // host does on each request, does not raise the event twice.
                 if (value != null)
                 {
+                    _scalePort.DataReceived -= ScalePortDataReceived;
                     _scalePort.DataReceived += ScalePortDataReceived;
                 }
             }
@@ -91,13 +92,17 @@ namespace Fenribex.POS.Scale.DibalTisa
             }
 
             string weight = data.Substring(3, 5);
-            // The five characters hold two integer digits then three fraction digits, so "01250"
-            // gives 1 + 250/1000 = 1.250; non-numeric text throws here.
-            decimal decimalWeight = int.Parse(weight.Substring(0, 2)) + decimal.Parse(weight.Substring(2, 3)) / 1000;
-
+            int integerPart, decimals;
+            decimal fractionPart;
             // The decimal count comes from the third character of the reply, separate from the
-            // fixed three-place split above.
-            int decimals = int.Parse(data.Substring(2, 1));
+            // fixed three-place split below. A reply whose fields are not numbers is ignored too.
+            if (!int.TryParse(weight.Substring(0, 2), out integerPart) || !decimal.TryParse(weight.Substring(2, 3), out fractionPart) || !int.TryParse(data.Substring(2, 1), out decimals))
+            {
+                return;
+            }
+            // The five characters hold two integer digits then three fraction digits, so "01250"
+            // gives 1 + 250/1000 = 1.250.
+            decimal decimalWeight = integerPart + fractionPart / 1000;
 
             if (OnDataReceived != null)
             {

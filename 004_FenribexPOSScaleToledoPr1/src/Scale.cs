@@ -32,10 +32,13 @@ namespace Fenribex.POS.Scale.ToledoPr1
             {
                 _scalePort = value;
 
-                // The handler is attached on each non-null assignment and is never detached, so
-                // assigning the same port twice raises OnDataReceived twice per reply.
+                // The handler is detached before it is attached, so assigning the same port again,
+                // as the host does on each request, raises OnDataReceived once per reply.
                 if (value != null)
+                {
+                    _scalePort.DataReceived -= ScalePortDataReceived;
                     _scalePort.DataReceived += ScalePortDataReceived;
+                }
             } 
         }
 

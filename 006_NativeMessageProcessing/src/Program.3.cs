@@ -146,8 +146,9 @@ namespace NativeMessageProcessing
                         ReadTimeout = 10000
                     });
             }
-            // A handler is added on every request, so after n requests the callback runs n times
-            // for each reading.
+            // The handler is removed before it is added, so it runs once for each reading however
+            // many requests came before.
+            _scale.OnDataReceived -= _scale_OnDataReceived;
             _scale.OnDataReceived += _scale_OnDataReceived;
             if (logger.IsEnabled(LogLevel.Debug))
                 logger.Log(LogLevel.Debug, "Request Scale Weight");
@@ -160,11 +161,11 @@ namespace NativeMessageProcessing
                 System.Threading.Thread.Sleep(delay);
                 tries--;
             }
-            // Success is always true; if no reading arrived in time, the weight and error from the
-            // previous reading, or 0 initially, are returned.
+            // Success tells whether a reading arrived in time; if none did, the weight and error
+            // from the previous reading, or 0 initially, are returned with success false.
             return new JObject
             {
-                { "success", true },
+                { "success", _scaleProcessed },
                 { "quantity", _scaleWeight },
                 { "error", _scaleError }
             };

@@ -23,7 +23,7 @@ namespace NativeMessageProcessing
         // The [ImportMany] attribute will be used to import the objects
         // from mef Catalog (directory "scales")
         [ImportMany(typeof(IScale))]
-        private IEnumerable<IScale> MyScales;
+        private IEnumerable<IScale> MyScales = new List<IScale>();
 
         // Communication port variable
         private SerialPort _commPort;
@@ -57,6 +57,7 @@ namespace NativeMessageProcessing
         /// </summary>
         public Scale(string scaleName, SerialPort comport)
         {
+            _commPort = comport;
             try
             {
                 MyScales = new List<IScale>();
@@ -76,8 +77,6 @@ namespace NativeMessageProcessing
                         break;
                     }
                 }
-
-                _commPort = comport;
 
                 if (_scale != null) _scale.OnDataReceived += ScaleOnDataReceived;
             }

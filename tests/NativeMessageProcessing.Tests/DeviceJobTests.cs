@@ -5,6 +5,7 @@ using System.IO.Ports;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using Fenribex.Pos.IScale;
 using Fenribex.Pos.IScale.Enums;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -46,14 +47,27 @@ namespace NativeMessageProcessing.Tests
         [Fact]
         public void ScaleWaitsTriesTimesDelayForANewReading()
         {
+            JObject RequestWeight() => Program.ProcessMessage(new JObject { { "operation", "scale" }, { "scaleInfo", PortSettings("Toledo Pr1") }, { "delay", "200" }, { "tries", "3" } });
             // As if an earlier request had had its reading.
             typeof(Program).GetField("_scaleProcessed", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
             var watch = Stopwatch.StartNew();
 
-            var reply = Program.ProcessMessage(new JObject { { "operation", "scale" }, { "scaleInfo", PortSettings("Toledo Pr1") }, { "delay", "200" }, { "tries", "3" } });
+            var reply = RequestWeight();
 
             Assert.True(watch.ElapsedMilliseconds >= 600);
+            Assert.False(reply.Value<bool>("success"));
+
+            // The plug-in reports a reading during the next wait, as its DataReceived handler would.
+            var plugin = Program._scale.CurrentScale;
+            var pluginEvent = (OnDataReceivedHandler)plugin.GetType().GetField("OnDataReceived", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(plugin);
+            new Thread(() => { Thread.Sleep(100); pluginEvent(null, 1.2345m, 0); }).Start();
+
+            reply = RequestWeight();
+
             Assert.True(reply.Value<bool>("success"));
+            Assert.Equal(1.235m, reply.Value<decimal>("quantity"));
+            var hostEvent = (Delegate)typeof(Scale).GetField("OnDataReceived", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Program._scale);
+            Assert.Single(hostEvent.GetInvocationList());
         }
 
         [Fact]
