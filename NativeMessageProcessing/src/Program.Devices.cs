@@ -231,9 +231,6 @@ namespace NativeMessageProcessing
 
                 myPrinters = _println.GetPrintQueues(new[]
                     { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections })
-                    .ToList()
-                    .Select(printer => printer)
-                    .ToList()
                     .Select(r => new PrinterInfo {Name = r.Name, Description= r.Description, ShareName = r.ShareName, FullName = r.FullName, IsShared = r.IsShared, Port = r.Location })
                     .ToList();
             }

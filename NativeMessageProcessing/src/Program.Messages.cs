@@ -174,19 +174,19 @@ namespace NativeMessageProcessing
 
         public static JObject PrintFiscal(JObject data)
         {
-            Fenribex.Pos.IPrinter.Models.PrintResponse resp = new Fenribex.Pos.IPrinter.Models.PrintResponse();
+            PrintResponse resp = new PrintResponse();
             try
             {
-                var printerName = (string)data["printer"].Value<string>();
+                var printerName = data["printer"].Value<string>();
 
-                var printerText = (string)data["printerText"].Value<string>();
-                var autorization = data["autorization"] == null ? "" : (string)data["autorization"].Value<string>();
-                var cid = data["cid"] == null ? "" : (string)data["cid"].Value<string>();
-                var csc = data["csc"] == null ? "" : (string)data["csc"].Value<string>();
-                var cupom = data["cupom"] == null ? 0 : (int)data["cupom"].Value<int>();
+                var printerText = data["printerText"].Value<string>();
+                var autorization = data["autorization"] == null ? "" : data["autorization"].Value<string>();
+                var cid = data["cid"] == null ? "" : data["cid"].Value<string>();
+                var csc = data["csc"] == null ? "" : data["csc"].Value<string>();
+                var cupom = data["cupom"] == null ? 0 : data["cupom"].Value<int>();
 
-                var recto = data["recto"] == null ? "" : (string)data["recto"].Value<string>();
-                var viaEstabelecimento = data["viaestabelecimento"] == null ? 0 : (int)data["viaestabelecimento"].Value<int>();
+                var recto = data["recto"] == null ? "" : data["recto"].Value<string>();
+                var viaEstabelecimento = data["viaestabelecimento"] == null ? 0 : data["viaestabelecimento"].Value<int>();
 
                 var txtFile = CreateTxtFile(printerText);
 
@@ -217,8 +217,8 @@ namespace NativeMessageProcessing
         public static JObject PrintNormal(JObject data)
         {
             string txtFile = "";
-            var printerName = (string)data["printer"].Value<string>();
-            var printerText = (string)data["printerText"].Value<string>();
+            var printerName = data["printer"].Value<string>();
+            var printerText = data["printerText"].Value<string>();
             var errorText = "";
 
             try
@@ -238,12 +238,12 @@ namespace NativeMessageProcessing
 
         public static JObject PrintPdf(JObject data)
         {
-            var operation = (string)data["operation"].Value<string>();
+            var operation = data["operation"].Value<string>();
             try
             {
-                var printerName = (string)data["printer"].Value<string>();
+                var printerName = data["printer"].Value<string>();
                 string pdfFileName = GetTempFilename("pdf");
-                var b64String = (string)data["pdfResult"].Value<string>();
+                var b64String = data["pdfResult"].Value<string>();
                 var method = GetKey(data, "pdfPrintMethod", getAppSetting2("PDF-PRINT-METHOD"));
                 var prtMode = GetKey(data, "pdfPrintMode", getAppSetting2("PRINT-MODE"));
                 var paperSource = GetKey(data, "pdfPaperSource", getAppSetting2("PRINT-PAPER-SOURCE"));
@@ -275,7 +275,7 @@ namespace NativeMessageProcessing
                 {
                     System.Net.WebClient webClient = new System.Net.WebClient();
 
-                    var pdfUrl = (string)data["pdfUrl"].Value<string>();
+                    var pdfUrl = data["pdfUrl"].Value<string>();
                     Uri pdfUri;
                     if (!Uri.TryCreate(pdfUrl, UriKind.Absolute, out pdfUri) ||
                         (pdfUri.Scheme != Uri.UriSchemeHttp && pdfUri.Scheme != Uri.UriSchemeHttps))
@@ -301,10 +301,10 @@ namespace NativeMessageProcessing
 
         public static JObject SendDataToDisplay(JObject data)
         {
-            var operation = (string)data["operation"].Value<string>();
-            var displayInfo = (JObject)data["displayInfo"].Value<JObject>();
-            var text = (string)data["text"].Value<string>();
-            var method = (string) data["method"].Value<string>();
+            var operation = data["operation"].Value<string>();
+            var displayInfo = data["displayInfo"].Value<JObject>();
+            var text = data["text"].Value<string>();
+            var method = data["method"].Value<string>();
 
 
             if (method == "cmd")
