@@ -94,10 +94,9 @@ namespace Fenribex.POS.Scale.ToledoPr1
             // weight, and always with status 0.
             if (int.TryParse(responseString, out valueIsNumeric)) 
             {
-                var varString = responseString;
                 // Reply characters 1–5 are read as kilograms and grams: "01250" gives 1 + 250/1000
                 // = 1.250 kg. Only two digits of kilograms fit, so values run up to 99.999.
-                weightValue = int.Parse(varString.Substring(0, 2)) + decimal.Parse(varString.Substring(2, 3)) / 1000;
+                weightValue = int.Parse(responseString.Substring(0, 2)) + decimal.Parse(responseString.Substring(2, 3)) / 1000;
                 if (OnDataReceived != null) OnDataReceived(_scalePort, weightValue, responseStatus);
             }
         }

@@ -91,7 +91,7 @@ namespace NativeMessageProcessing
             if (logger.IsEnabled(LogLevel.Debug))
                 logger.Log(LogLevel.Debug, "Request CCard");
 
-            JToken value = "0";
+            JToken value;
             var readAddress = false;
             if (data.TryGetValue("includeAddress", out value))
             {
@@ -101,9 +101,7 @@ namespace NativeMessageProcessing
                 if (v == 1) readAddress = true;
             }
 
-            JObject retCardInfo = JObject.FromObject(ReadCC.ReadCCT(readAddress));
-
-            return retCardInfo;
+            return JObject.FromObject(ReadCC.ReadCCT(readAddress));
         }
 
         #endregion

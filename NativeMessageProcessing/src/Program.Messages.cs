@@ -355,8 +355,6 @@ namespace NativeMessageProcessing
             var sb = new StringBuilder();
             var read = -1;
 
-            var str = "";
-
             using (Stream reader = stdin)
             {
                 OperationLog("Start while", isDebug: true);
@@ -395,7 +393,7 @@ namespace NativeMessageProcessing
                 }
             }
 
-            str = sb.ToString();
+            var str = sb.ToString();
             str = str.Substring(str.IndexOf("{\"operation"));
 
             OperationLog("Message: " + str, isDebug: true);
@@ -407,13 +405,11 @@ namespace NativeMessageProcessing
         public static JObject Readold()
         {
             var stdin = Console.OpenStandardInput();
-            var length = 0;
-
             var lengthBytes = new byte[4];
 
             OperationLog("Start stdin read", isDebug: true);
-            stdin.Read(lengthBytes, 0, 4);
-            length = BitConverter.ToInt32(lengthBytes, 0);
+            stdin.Read(lengthBytes, 0, lengthBytes.Length);
+            var length = BitConverter.ToInt32(lengthBytes, 0);
             OperationLog("Info lenght: " + length.ToString(), isDebug: true);
 
 
@@ -464,10 +460,9 @@ namespace NativeMessageProcessing
         }
         private static string GetTempFilename(string ext = "txt")
         {
-            Random rd = new Random();
-            var rand = rd.Next(0, 9999);
+            var rand = new Random().Next(0, 9999);
 
-            return System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"POStemp{rand.ToString()}.{ext}");
+            return System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"POStemp{rand}.{ext}");
         }
 
         private static string CreateTxtFile(string texToPrint)
