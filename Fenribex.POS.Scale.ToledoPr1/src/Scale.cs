@@ -87,12 +87,12 @@ namespace Fenribex.POS.Scale.ToledoPr1
             if (responseString.Length < 7) return;
 
             decimal weightValue = 0;
-            var valueIsNumeric = 0;
+            var numericValue = 0;
             responseString = responseString.Substring(1, 5);
 
             // Non-numeric digits are dropped silently, so OnDataReceived fires only for a parsed
             // weight, and always with status 0.
-            if (int.TryParse(responseString, out valueIsNumeric)) 
+            if (int.TryParse(responseString, out numericValue)) 
             {
                 // Reply characters 1–5 are read as kilograms and grams: "01250" gives 1 + 250/1000
                 // = 1.250 kg. Only two digits of kilograms fit, so values run up to 99.999.

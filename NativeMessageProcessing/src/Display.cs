@@ -9,7 +9,7 @@ namespace NativeMessageProcessing
         bool _existsnewdata = false;
         BackgroundWorker serialbgwork = new BackgroundWorker();
         SerialPort _comport = new SerialPort();
-        string _xText = "";
+        string _text = "";
         public Display()
         {
 
@@ -80,7 +80,7 @@ namespace NativeMessageProcessing
                     // Writes are skipped silently when the port is missing or closed.
                     if (_comport != null && !String.IsNullOrEmpty(_comport.PortName) && _comport.IsOpen)
                     {
-                        _comport.Write(_xText);
+                        _comport.Write(_text);
                     }
                 }
             }
@@ -122,7 +122,7 @@ namespace NativeMessageProcessing
             // Only the latest text is kept; if the worker is already busy it writes this text after
             // the write in progress.
             _existsnewdata = true;
-            _xText = text;
+            _text = text;
             if (!serialbgwork.IsBusy)
             {
                 serialbgwork.RunWorkerAsync();

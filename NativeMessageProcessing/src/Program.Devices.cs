@@ -40,14 +40,14 @@ namespace NativeMessageProcessing
             ProcessStartInfo cmdStartInfo = new ProcessStartInfo("cmd.exe", cmdArgs);
             cmdStartInfo.CreateNoWindow = true;
             cmdStartInfo.UseShellExecute = false;
-            Process testProcess = new Process();
-            testProcess.StartInfo = cmdStartInfo;
-            testProcess.Start();
+            Process cmdProcess = new Process();
+            cmdProcess.StartInfo = cmdStartInfo;
+            cmdProcess.Start();
             // The wait is capped at five seconds; ExitCode is read only if the process has exited
             // by then.
-            testProcess.WaitForExit(5000);
-            int exitCode = testProcess.HasExited ? testProcess.ExitCode : -1;
-            testProcess.Close();
+            cmdProcess.WaitForExit(5000);
+            int exitCode = cmdProcess.HasExited ? cmdProcess.ExitCode : -1;
+            cmdProcess.Close();
         }
 
         private static void PrintToDisplay(string text, string port)
@@ -58,12 +58,12 @@ namespace NativeMessageProcessing
             ProcessStartInfo cmdStartInfo = new ProcessStartInfo("cmd.exe", cmdArgs);
             cmdStartInfo.CreateNoWindow = true;
             cmdStartInfo.UseShellExecute = false;
-            Process testProcess = new Process();
-            testProcess.StartInfo = cmdStartInfo;
-            testProcess.Start();
-            testProcess.WaitForExit(5000);
-            int exitCode = testProcess.HasExited ? testProcess.ExitCode : -1;
-            testProcess.Close();
+            Process cmdProcess = new Process();
+            cmdProcess.StartInfo = cmdStartInfo;
+            cmdProcess.Start();
+            cmdProcess.WaitForExit(5000);
+            int exitCode = cmdProcess.HasExited ? cmdProcess.ExitCode : -1;
+            cmdProcess.Close();
         }
 
         private static string EscapeCmd(string value)
@@ -127,20 +127,20 @@ namespace NativeMessageProcessing
             {
                 tries = value.Value<int>();
             }
-            JObject r = data["scaleInfo"].Value<JObject>();
+            JObject scaleInfo = data["scaleInfo"].Value<JObject>();
             // The scale is built once from the first request's scaleInfo; later requests reuse it
             // and their port settings are ignored.
             if (_scale == null)
             {
-                _scale = new Scale(r.Value<string>("reference"),
+                _scale = new Scale(scaleInfo.Value<string>("reference"),
                     new SerialPort()
                     {
-                        PortName = r.Value<string>("port"),
-                        Parity = (Parity)int.Parse(r.Value<string>("parity")),
-                        BaudRate = int.Parse(r.Value<string>("baudRate")),
-                        DataBits = int.Parse(r.Value<string>("dataBits")),
-                        StopBits = (StopBits)int.Parse(r.Value<string>("stopBits")),
-                        Handshake = (Handshake)r.Value<int>("fluxControl"),
+                        PortName = scaleInfo.Value<string>("port"),
+                        Parity = (Parity)int.Parse(scaleInfo.Value<string>("parity")),
+                        BaudRate = int.Parse(scaleInfo.Value<string>("baudRate")),
+                        DataBits = int.Parse(scaleInfo.Value<string>("dataBits")),
+                        StopBits = (StopBits)int.Parse(scaleInfo.Value<string>("stopBits")),
+                        Handshake = (Handshake)scaleInfo.Value<int>("fluxControl"),
                         ReadTimeout = 10000
                     });
             }
@@ -188,7 +188,7 @@ namespace NativeMessageProcessing
         /// Opens the application's config appSettings and returns the value for k, or an empty
         /// string.
         /// </summary>
-        private static string getAppSetting2(string k)
+        private static string getAppSetting(string k)
         {
             System.Configuration.AppSettingsReader appReader = new System.Configuration.AppSettingsReader();
 
@@ -225,9 +225,9 @@ namespace NativeMessageProcessing
             {
                 // Reads local and connected queues from the spooler; any failure leaves the
                 // printer list empty rather than failing the request.
-                PrintServer _println = new PrintServer();
+                PrintServer printServer = new PrintServer();
 
-                myPrinters = _println.GetPrintQueues(new[]
+                myPrinters = printServer.GetPrintQueues(new[]
                     { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections })
                     .Select(r => new PrinterInfo {Name = r.Name, Description= r.Description, ShareName = r.ShareName, FullName = r.FullName, IsShared = r.IsShared, Port = r.Location })
                     .ToList();
@@ -293,8 +293,8 @@ namespace NativeMessageProcessing
                 // values win.
                 foreach (ManagementObject printer in searcher.Get())
                 {
-                    uint statu = (uint)printer.Properties["PrinterState"].Value;
-                    ushort statuca = (ushort)printer.Properties["PrinterStatus"].Value;
+                    uint printerState = (uint)printer.Properties["PrinterState"].Value;
+                    ushort printerStatus = (ushort)printer.Properties["PrinterStatus"].Value;
                     res.Description = GetPropertyValue(printer.Properties["Description"]);
                     // A missing Default property gives "", which is treated as false.
                     res.IsDefault = GetPropertyValue(printer.Properties["Default"]).ToLower() == "true";

@@ -71,7 +71,7 @@ namespace NativeMessageProcessing
         public static void Main(string[] args)
             {
 
-                if (getAppSetting2("DEBUG-INFO") == "true") { showDebugExtraInfo = true; }
+                if (getAppSetting("DEBUG-INFO") == "true") { showDebugExtraInfo = true; }
 
                 if (logger.IsEnabled(LogLevel.Debug)) { logger.Debug("Start"); }
 
@@ -160,8 +160,8 @@ namespace NativeMessageProcessing
                 case "teste":
                     {
                         Thread.Sleep(5000);
-                        var wl = new TimedRecord<string, bool, DateTime>("abc", true, DateTime.Now);
-                        return new JObject { { "success", true }, { "info", JsonConvert.SerializeObject(wl) } };
+                        var timedRecord = new TimedRecord<string, bool, DateTime>("abc", true, DateTime.Now);
+                        return new JObject { { "success", true }, { "info", JsonConvert.SerializeObject(timedRecord) } };
                     }
                 default:
                     {
@@ -180,7 +180,7 @@ namespace NativeMessageProcessing
                 var printerName = data["printer"].Value<string>();
 
                 var printerText = data["printerText"].Value<string>();
-                var autorization = data["autorization"] == null ? "" : data["autorization"].Value<string>();
+                var authorization = data["autorization"] == null ? "" : data["autorization"].Value<string>();
                 var cid = data["cid"] == null ? "" : data["cid"].Value<string>();
                 var csc = data["csc"] == null ? "" : data["csc"].Value<string>();
                 var cupom = data["cupom"] == null ? 0 : data["cupom"].Value<int>();
@@ -194,7 +194,7 @@ namespace NativeMessageProcessing
 
                 resp = print.PrintDocument(new PrintXmlRequest
                 {                    
-                    Authorization = autorization,
+                    Authorization = authorization,
                     CidToken = cid,
                     Csc = csc,
                     Cupom = cupom,
@@ -244,15 +244,15 @@ namespace NativeMessageProcessing
                 var printerName = data["printer"].Value<string>();
                 string pdfFileName = GetTempFilename("pdf");
                 var b64String = data["pdfResult"].Value<string>();
-                var method = GetKey(data, "pdfPrintMethod", getAppSetting2("PDF-PRINT-METHOD"));
-                var prtMode = GetKey(data, "pdfPrintMode", getAppSetting2("PRINT-MODE"));
-                var paperSource = GetKey(data, "pdfPaperSource", getAppSetting2("PRINT-PAPER-SOURCE"));
-                var pageWidth = GetKey(data, "pdfPageWidth", getAppSetting2("PAGESIZE-WIDTH"));
-                var pageHeight = GetKey(data, "pdfPageHeight", getAppSetting2("PAGESIZE-HEIGHT"));
-                var pageMarginLeft = GetKey(data, "pdfMarginLeft", getAppSetting2("MARGIN-LEFT"));
-                var pageMarginRight = GetKey(data, "pdfMarginRight", getAppSetting2("MARGIN-RIGHT"));
-                var pageMarginTop = GetKey(data, "pdfMarginTop", getAppSetting2("MARGIN-TOP"));
-                var pageMarginBottom = GetKey(data, "pdfMarginBottom", getAppSetting2("MARGIN-BOTTOM"));
+                var method = GetKey(data, "pdfPrintMethod", getAppSetting("PDF-PRINT-METHOD"));
+                var prtMode = GetKey(data, "pdfPrintMode", getAppSetting("PRINT-MODE"));
+                var paperSource = GetKey(data, "pdfPaperSource", getAppSetting("PRINT-PAPER-SOURCE"));
+                var pageWidth = GetKey(data, "pdfPageWidth", getAppSetting("PAGESIZE-WIDTH"));
+                var pageHeight = GetKey(data, "pdfPageHeight", getAppSetting("PAGESIZE-HEIGHT"));
+                var pageMarginLeft = GetKey(data, "pdfMarginLeft", getAppSetting("MARGIN-LEFT"));
+                var pageMarginRight = GetKey(data, "pdfMarginRight", getAppSetting("MARGIN-RIGHT"));
+                var pageMarginTop = GetKey(data, "pdfMarginTop", getAppSetting("MARGIN-TOP"));
+                var pageMarginBottom = GetKey(data, "pdfMarginBottom", getAppSetting("MARGIN-BOTTOM"));
 
                 if (b64String != null)
                 {
@@ -465,13 +465,13 @@ namespace NativeMessageProcessing
             return System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"POStemp{rand}.{ext}");
         }
 
-        private static string CreateTxtFile(string texToPrint)
+        private static string CreateTxtFile(string textToPrint)
         {
             var txtFile = GetTempFilename("txt");
 
             System.IO.StreamWriter sw = new System.IO.StreamWriter(txtFile);
 
-            sw.WriteLine(texToPrint);
+            sw.WriteLine(textToPrint);
 
             sw.Close();
 

@@ -21,7 +21,7 @@ namespace NativeMessageProcessing
         /// Sends a fixed printerList request through ProcessMessage, the same path a browser JSON
         /// request takes.
         /// </summary>
-        public static void testIstPrinters()
+        public static void testListPrinters()
         {
             JObject test = new JObject
             {
