@@ -6,12 +6,9 @@ using Fenribex.Pos.IPrinter.Models;
 
 namespace Fenribex.POS.SwedaS300
 {
-    #region designable
     // MEF discovers this class through the IPrinter contract, so the host never references it
     // directly.
     [Export(typeof(IPrinter))]
-    #endregion
-
     public class Printer : IPrinter
     {
 
